@@ -12,6 +12,8 @@ internal static class Broker {
 	internal static DiagnosticJournal Journal;
 	private static readonly object traceGate = new object();
 	private static string lastIpc;
+	private static string unansweredOp;
+	private static bool lastDisconnected;
 	[DefaultDllImportSearchPaths(DllImportSearchPath.ApplicationDirectory | DllImportSearchPath.System32),
 	 DllImport("nvt_windows_tun.dll", EntryPoint="nvt_split_profile", ExactSpelling=true)]
 	[return: MarshalAs(UnmanagedType.I1)]
@@ -74,15 +76,31 @@ internal static class Broker {
 					op, keyDigest = digest, excluded, excludedIps, desktopOwner }));
 				phase = "pipe.reply";
 				var reply = Wire.Decode(Wire.Read(pipe));
+				object replyPhase;
+				unansweredOp = null;
+				lastDisconnected = reply != null && reply.TryGetValue("phase", out replyPhase) &&
+					replyPhase as string == "disconnected";
 				phase = "pipe.ack";
 				Wire.Write(pipe, "{}");
 				Trace("IPC ready"); return reply;
 			}
 		} catch (Exception e) {
+			if (phase == "pipe.reply" || phase == "pipe.ack") unansweredOp = op;
 			Trace("IPC " + op + " failed at " + phase + " " +
 				DiagnosticJournal.ErrorCode(e) +
 				(phase == "pipe.connect" ? " SCM=" + DiagnosticJournal.ServiceState("notVPN") : string.Empty));
 			throw;
+		}
+	}
+	internal static bool IsReady(string op, out bool disconnected) {
+		disconnected = lastDisconnected;
+		return unansweredOp == op;
+	}
+	internal static bool SupportPayloadOnly(string body) {
+		try {
+			return Wire.Decode(body) != null;
+		} catch (Exception) {
+			return false;
 		}
 	}
 	private static void Trace(string outcome) {
