@@ -170,7 +170,7 @@ sealed class TunnelService : ServiceBase
         }
         if (op == "connect")
         {
-            var candidateDigest = (string)request["digest"];
+            var candidateDigest = (string)request["keyDigest"];
             if (candidateDigest.Length != 64 ||
                 !Regex.IsMatch(candidateDigest, "\\A[0-9a-f]{64}\\z"))
                 throw new InvalidDataException();
@@ -240,7 +240,8 @@ sealed class TunnelService : ServiceBase
             }
             StartWorker();
         }
-        else if (op != "status") throw new InvalidDataException();
+        else if (op == "clear-appconfigs") rejectedPath = null;
+        else if (op != "status" && op != "initial-state") throw new InvalidDataException();
         return VisibleStatus(sid, session);
     }
 
@@ -573,7 +574,7 @@ sealed class TunnelService : ServiceBase
                 foreach (dynamic task in folder.GetTasks(1))
                 {
                     string name = task.Name;
-                    if (!Regex.IsMatch(name, "\\AnotVPN-S-1-[0-9-]+-expiry-[13]\\z")) continue;
+                    if (!Regex.IsMatch(name, "\\ApelneRia-S-1-[0-9-]+-expiry-[13]\\z")) continue;
                     dynamic actions = task.Definition.Actions;
                     if ((int)actions.Count != 1 || (int)actions[1].Type != 0) continue;
                     dynamic action = actions[1];
