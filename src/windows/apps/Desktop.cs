@@ -124,6 +124,13 @@ internal sealed class Desktop : Form {
    SetLanguage((string)args["value"]);
    return true;
   }
+  if(op=="check-update")return await updates.Check();
+  if(op=="install-update")return await updates.Install(Convert.ToInt32(args["build"]));
+  if(op=="update-progress")return updates.Progress;
+  if(op=="set-reminders"){Reminders.Configure(args);return true;}
+  if(op=="forget-reminders"){Reminders.Forget();return true;}
+  if(op=="diagnostics")return await Task.Run(()=>DiagnosticJournal.Report());
+  if(op=="split-profile")return Broker.SplitProfile();
   throw new ApplicationException("invalid unrestricted dispatch");}
  protected override void WndProc(ref Message m){ if(m.Msg==NativeUi.ShowMessage){Show();WindowState=FormWindowState.Normal;Activate();}base.WndProc(ref m);}
  [STAThread] public static int Main(string[] args){
