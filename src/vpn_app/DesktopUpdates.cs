@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Net.Http;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
@@ -19,6 +20,47 @@ internal sealed class DesktopUpdates
     private object progress;
     private Dictionary<string, object> offer;
     private int installing;
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private sealed class TrustFile
+    {
+        public int size = Marshal.SizeOf(typeof(TrustFile));
+        public string path;
+        public IntPtr handle, subject;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private sealed class TrustData
+    {
+        public int size = Marshal.SizeOf(typeof(TrustData));
+        public IntPtr policyData, clientData;
+        public int ui = 2, revocation = 0, choice = 1; // no UI, no revocation check (as the chain policy), a file
+        public IntPtr file;
+        public int stateAction;
+        public IntPtr state, url;
+        public int providerFlags, uiContext;
+        public IntPtr signatureSettings;
+    }
+
+    [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+    private static extern int WinVerifyTrust(IntPtr window, [MarshalAs(UnmanagedType.LPStruct)] Guid action, TrustData data);
+
+    // The file's own Authenticode signature (WINTRUST_ACTION_GENERIC_VERIFY_V2), not only the certificate in it.
+    private static bool Trusted(string path)
+    {
+        var file = new TrustFile { path = path };
+        var pointer = Marshal.AllocHGlobal(file.size);
+        Marshal.StructureToPtr(file, pointer, false);
+        try
+        {
+            return WinVerifyTrust(IntPtr.Zero, new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"), new TrustData { file = pointer }) == 0;
+        }
+        finally
+        {
+            Marshal.DestroyStructure(pointer, typeof(TrustFile));
+            Marshal.FreeHGlobal(pointer);
+        }
+    }
 
     internal object Progress { get { return Volatile.Read(ref progress); } }
 
@@ -145,7 +187,8 @@ internal sealed class DesktopUpdates
             subject = certificate.GetNameInfo(X509NameType.SimpleName, false) ?? "";
             valid = certificate.Thumbprint == (string)current["fingerprint"]
                  && subject == "Example Vendor Ltd"
-                 && new X509Chain { ChainPolicy = chainPolicy }.Build(certificate);
+                 && new X509Chain { ChainPolicy = chainPolicy }.Build(certificate)
+                 && Trusted(path);
             if (!valid) throw new InvalidOperationException("certificate");
             source.Dispose();
             source = null;
