@@ -56,7 +56,7 @@ sealed class TunnelService : ServiceBase
         stopping = false;
         journal = new DiagnosticJournal(DiagnosticJournal.ServicePath);
         using (var identity = WindowsIdentity.GetCurrent())
-            journal.Add("service starting version=0.9.8 local_system=" + identity.IsSystem);
+            journal.Add("service starting version=" + DiagnosticJournal.Version + " local_system=" + identity.IsSystem);
         try { StartListener(); }
         catch (Exception error)
         {
@@ -79,7 +79,7 @@ sealed class TunnelService : ServiceBase
         // accepting or maintaining an owner.
         security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.InteractiveSid, null),
             PipeAccessRights.ReadWrite, AccessControlType.Allow));
-        listener = new NamedPipeServerStream("notVPN.Desktop.v1", PipeDirection.InOut,
+        listener = new NamedPipeServerStream(Wire.Pipe, PipeDirection.InOut,
             1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 32768, 32768, security);
         journal!.Add("local IPC ready");
         new Thread(Serve) { IsBackground = true }.Start();

@@ -25,7 +25,7 @@ internal sealed class Desktop : Form {
  readonly SemaphoreSlim tunnelCommands=new SemaphoreSlim(1,1);
  Desktop(){
   Broker.Journal=new DiagnosticJournal(DiagnosticJournal.UiPath);
-  Broker.Journal.Add("desktop started version=0.9.8");
+  Broker.Journal.Add("desktop started version="+DiagnosticJournal.Version);
   FormClosed+=delegate{Broker.Journal.Dispose();};
   Text="pelneRia";Icon=Icon.ExtractAssociatedIcon(Application.ExecutablePath);Size=new Size(550,800);MinimumSize=new Size(440,560);StartPosition=FormStartPosition.CenterScreen;
   BackColor=Color.FromArgb(12,14,22);Controls.Add(view);view.Dock=DockStyle.Fill;view.DefaultBackgroundColor=BackColor;

@@ -64,7 +64,7 @@ internal static class Broker {
 		var phase = "pipe.connect";
 		try {
 			using (var pipe = new NamedPipeClientStream(
-				".", "notVPN.Desktop.v1", PipeAccessRights.ReadWrite, PipeOptions.Asynchronous,
+				".", Wire.Pipe, PipeAccessRights.ReadWrite, PipeOptions.Asynchronous,
 				TokenImpersonationLevel.Identification, HandleInheritability.None)) {
 				pipe.Connect(3000);
 				phase = "pipe.identity";
