@@ -66,8 +66,8 @@ internal sealed class DesktopUpdates
 
     private void SetProgress(string stage, long received, long? total)
     {
-        Volatile.Write(ref progress, (object)new { stage = stage,
-                                                  received = received, total = total });
+        Volatile.Write(ref progress, new { stage = stage,
+                                           received = received, total = total });
     }
 
     private static async Task<byte[]> Small(Uri url, int bound,
@@ -93,10 +93,9 @@ internal sealed class DesktopUpdates
 
     internal async Task<object> Check()
     {
-        string[] candidates = hosts;
-        for (int candidate = 0; candidate < candidates.Length; candidate++)
+        for (int candidate = 0; candidate < hosts.Length; candidate++)
         {
-            string host = candidates[candidate];
+            string host = hosts[candidate];
             try
             {
                 var url = new Uri("https://" + host + "/s/assets/app-update.json?check=" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
@@ -130,7 +129,7 @@ internal sealed class DesktopUpdates
             }
             catch (Exception error)
             {
-                if (candidate + 1 == candidates.Length)
+                if (candidate + 1 == hosts.Length)
                     return new Dictionary<string, string> { { "error", error is InvalidOperationException ? error.Message : "network" } };
             }
         }
@@ -150,7 +149,7 @@ internal sealed class DesktopUpdates
         bool handedOff = false;
         try
         {
-            if (current == null || Convert.ToInt64(current["build"], CultureInfo.InvariantCulture) != (long)build)
+            if (current == null || Convert.ToInt64(current["build"], CultureInfo.InvariantCulture) != build)
                 throw new InvalidOperationException("Download the release in this window.");
             string host = (string)current["host"], installer = (string)current["installer"];
             var digest = Convert.ToBase64String((byte[])current["sha256"]);

@@ -99,11 +99,10 @@ internal sealed class Desktop : Form {
    using(response)
     try
     {
-     if(!response.IsSuccessStatusCode || response.Content.Headers.ContentLength>131072)return (object)new {invalid=true};
-     if(!Broker.SupportPayloadOnly(await response.Content.ReadAsStringAsync()))return (object)new {invalid=true};
+     if(!response.IsSuccessStatusCode || response.Content.Headers.ContentLength>131072)return new {invalid=true};
+     if(!Broker.SupportPayloadOnly(await response.Content.ReadAsStringAsync()))return new {invalid=true};
     }
-    catch(Exception ex) when(!(ex is ApplicationException)){throw new ApplicationException("https-connection-failed");}
-    catch(ApplicationException){throw new ApplicationException("https-connection-failed");}
+    catch(Exception){throw new ApplicationException("https-connection-failed");}
    string digest=Broker.Digest(new Uri((string)args["url"]).Segments[2]);
    await tunnelCommands.WaitAsync();
    try
@@ -118,8 +117,7 @@ internal sealed class Desktop : Form {
   }
   if(op=="copy"){Clipboard.SetText((string)args["value"]);return true;}
   if(op=="clear-appconfigs"){
-   var result=await Task.Run(()=>Broker.Call("clear-appconfigs",null,null,false,null));
-   return result;}
+   return await Task.Run(()=>Broker.Call("clear-appconfigs",null,null,false,null));}
   if(op=="set-language"){
    SetLanguage((string)args["value"]);
    return true;
@@ -137,7 +135,7 @@ internal sealed class Desktop : Form {
 #pragma warning disable 618
   ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;
 #pragma warning restore 618
-  if(args.Length==1 && args[0]=="--check-webview"){try{return String.IsNullOrEmpty(Microsoft.Web.WebView2.Core.CoreWebView2Environment.GetAvailableBrowserVersionString())?1:0;}catch{return 1;}}
+  if(args.Length==1 && args[0]=="--check-webview"){try{return String.IsNullOrEmpty(CoreWebView2Environment.GetAvailableBrowserVersionString())?1:0;}catch{return 1;}}
   if(args.Length==1 && (args[0]=="--reminder-1" || args[0]=="--reminder-3")){Reminders.Show(args[0]=="--reminder-1"?1:3);return 0;}
   if(args.Length==1 && (args[0]=="--status" || args[0]=="--disconnect" || args[0]=="--connect-stdin")){
    try{string operation=args[0].Substring(2);string digest=null;if(operation=="connect-stdin"){var url=Console.ReadLine();Uri u;if(!Uri.TryCreate(url,UriKind.Absolute,out u)||!External(u)||u.Host=="t.me"||!Regex.IsMatch(u.AbsolutePath,"\\A/(sub|client)/[A-Za-z0-9_-]{8,8192}\\z"))return 2;digest=Broker.Digest(u.Segments[2]);operation="connect";}
