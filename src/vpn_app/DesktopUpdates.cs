@@ -70,8 +70,8 @@ internal sealed class DesktopUpdates
                                            received = received, total = total });
     }
 
-    private static async Task<byte[]> Small(Uri url, int bound,
-                                            CancellationToken cancel)
+    private static async Task<byte[]> DownloadSmall(Uri url, int bound,
+                                                    CancellationToken cancel)
     {
         using (var res = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancel))
         {
@@ -101,7 +101,7 @@ internal sealed class DesktopUpdates
                 var url = new Uri("https://" + host + "/s/assets/app-update.json?check=" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
                 byte[] bytes;
                 using (var cts = new CancellationTokenSource(10000))
-                    bytes = await Small(url, 65536, cts.Token);
+                    bytes = await DownloadSmall(url, 65536, cts.Token);
                 var manifest = new JavaScriptSerializer { MaxJsonLength = 65536 }.Deserialize<Dictionary<string, object>>(System.Text.Encoding.UTF8.GetString(bytes));
                 int newer = Convert.ToInt32(manifest["build"], CultureInfo.InvariantCulture);
                 string fingerprint = ((string)manifest["certificateFingerprint"]).Replace(":", "").ToUpperInvariant();
@@ -114,11 +114,11 @@ internal sealed class DesktopUpdates
                 var installerUrl = new Uri("https://" + host + installer);
                 if (installerUrl.Host != host) throw new InvalidOperationException("host");
                 string path = Path.Combine(Path.GetTempPath(), fileName);
-                var echo = new Uri("https://" + host + assetBase + "/checksums-" + version + ".sha256");
-                if (echo.Host != host) throw new InvalidOperationException("checksum host");
-                byte[] echoBytes;
-                using (var cts = new CancellationTokenSource(180000)) echoBytes = await Small(echo, 4096, cts.Token);
-                string expected = echoBytes == null ? "" : System.Text.Encoding.ASCII.GetString(echoBytes).Trim();
+                var checksumUrl = new Uri("https://" + host + assetBase + "/checksums-" + version + ".sha256");
+                if (checksumUrl.Host != host) throw new InvalidOperationException("checksum host");
+                byte[] checksumBytes;
+                using (var cts = new CancellationTokenSource(180000)) checksumBytes = await DownloadSmall(checksumUrl, 4096, cts.Token);
+                string expected = checksumBytes == null ? "" : System.Text.Encoding.ASCII.GetString(checksumBytes).Trim();
                 if (expected.Length != 64) throw new InvalidOperationException("digest");
                 var digest = new byte[32];
                 for (int i = 0; i < digest.Length; i++)
