@@ -190,11 +190,11 @@ sealed class TunnelService : ServiceBase
             if (request.TryGetValue("excludedIps", out var rawExIps) && rawExIps != null)
                 foreach (var raw in (System.Collections.IEnumerable)rawExIps)
                 {
-                    var chain = raw as string;
-                    if (chain == null || exIps.Count >= 64 ||
-                        !Regex.IsMatch(chain, "\\A[0-9a-f]{32}/[0-9]{1,3}(?:\\.[0-9]{1,3}){3}\\z"))
+                    var entry = raw as string;
+                    if (entry == null || exIps.Count >= 64 ||
+                        !Regex.IsMatch(entry, "\\A[0-9a-f]{32}/[0-9]{1,3}(?:\\.[0-9]{1,3}){3}\\z"))
                         throw new InvalidDataException();
-                    exIps.Add(chain);
+                    exIps.Add(entry);
                 }
             items.Sort((a, b) => StringComparer.OrdinalIgnoreCase.Compare(a.Key, b.Key));
             var normalized = items.Select(item => item.Key).ToArray();
@@ -567,9 +567,9 @@ sealed class TunnelService : ServiceBase
             if (args[0] == "--remove-reminders")
             {
                 var expected = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "notVPN.exe");
-                dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service", true));
-                shell.Connect();
-                dynamic folder = shell.GetFolder("\\");
+                dynamic scheduler = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service", true));
+                scheduler.Connect();
+                dynamic folder = scheduler.GetFolder("\\");
                 var removed = new List<string>();
                 foreach (dynamic task in folder.GetTasks(1))
                 {
