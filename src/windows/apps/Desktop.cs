@@ -87,7 +87,7 @@ internal sealed class Desktop : Form {
    try
    {
     bool disconnected;
-    if(op=="status" && Broker.IsReady("connect",out disconnected))op="disconnect";
+    if(op=="status" && Broker.WasUnanswered("connect",out disconnected))op="disconnect";
     return await Task.Run(()=>Broker.Call(op,null,null,false,null));
    }
    finally{tunnelCommands.Release();}
@@ -108,7 +108,7 @@ internal sealed class Desktop : Form {
    try
    {
     bool disconnected;
-    if(Broker.IsReady("connect",out disconnected))Broker.Call("disconnect",null,null,false,null);
+    if(Broker.WasUnanswered("connect",out disconnected))Broker.Call("disconnect",null,null,false,null);
     object paths=args.ContainsKey("config-paths")?args["config-paths"]:null;
     object ips=args.ContainsKey("ips")?args["ips"]:null;
     return await Task.Run(()=>Broker.Call("connect",digest,paths,true,ips));

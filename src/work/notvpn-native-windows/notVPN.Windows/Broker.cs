@@ -92,7 +92,7 @@ internal static class Broker {
 			throw;
 		}
 	}
-	internal static bool IsReady(string op, out bool disconnected) {
+	internal static bool WasUnanswered(string op, out bool disconnected) {
 		disconnected = lastDisconnected;
 		return unansweredOp == op;
 	}
