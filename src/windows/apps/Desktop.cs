@@ -143,9 +143,7 @@ internal sealed class Desktop : Form {
    catch(Exception e){Console.Error.WriteLine(e.GetType().Name+": "+e.Message);return 1;}
   }
   bool created;
-#pragma warning disable 168
   using(var single=new Mutex(true,@"Local\pelneRia.desktop",out created)){
-#pragma warning restore 168
    if(!created){NativeUi.Broadcast();return 0;}
    Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);Application.Run(new Desktop());
   }
